@@ -1,0 +1,21 @@
+using UnityEngine;
+using System;
+using UnityEngine.UI;
+
+public class BoolSettingItem : PropertyWidget
+{
+    public Toggle valueText;
+
+    /// <summary>
+    /// A new property shows its current value right away.
+    /// </summary>
+    protected override void OnPropertyChanged()
+    {
+        OnValueChanged();
+    }
+
+    protected override void OnValueChanged()
+    {
+        valueText.isOn = Convert.ToBoolean(Property.Value);
+    }
+}
