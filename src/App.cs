@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using tinyfd;
-using TMPro;
 using UnityEngine.Networking;
 using UnityEngine;
 using UnityEngine.UI;
@@ -81,6 +80,7 @@ public class App : MonoBehaviour
         layerSlider.onValueChanged.AddListener(OnLayerSliderChanged);
 
         modelViewer.OnClick += OnClickModel;
+        FileDropHook.OnDropFiles += OnDragFiles;
     }
 
     private void OnDragFiles(string[] files)
@@ -429,8 +429,10 @@ public class App : MonoBehaviour
                 }
             }
         }
-        // Any final one or two layers after the last batch are in the renderer list, but the
-        // slider is only set at each third layer.
+        layerSlider.maxValue = gcodeRenderer.layers.Count + 0.5f;
+        layerSlider.minValue = 0;
+        layerSlider.value = layerSlider.maxValue;
+        layerCountInfo.text = gcodeRenderer.layers.Count.ToString();
         loadGCode = null;
     }
 

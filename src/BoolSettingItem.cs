@@ -6,6 +6,11 @@ public class BoolSettingItem : PropertyWidget
 {
     public Toggle valueText;
 
+    void Awake()
+    {
+        valueText.onValueChanged.AddListener(value => Property.Value = value);
+    }
+
     /// <summary>
     /// A new property shows its current value right away.
     /// </summary>

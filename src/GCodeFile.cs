@@ -25,8 +25,8 @@ public class GCodeFile
     }
     
     /// <summary>
-    /// Layers are yielded lazily one at a time; the last layer in the file is never yielded because
-    /// it is only flushed when a following LAYER marker appears.
+    /// Layers are yielded lazily one at a time; each is flushed at the next LAYER marker or at the
+    /// end of the file.
     /// </summary>
     public static IEnumerable<IEnumerable<LayerPath>> Load(StreamReader reader)
     {
@@ -42,6 +42,7 @@ public class GCodeFile
         typeStrTable.Add("SKIN", PathType.Skin);
         typeStrTable.Add("FILL", PathType.Fill);
         typeStrTable.Add("SUPPORT", PathType.Support);
+        typeStrTable.Add("SUPPORT-INTERFACE", PathType.Support);
 
         float currentHeight = 0;
 
@@ -49,15 +50,10 @@ public class GCodeFile
         while (true)
         {
             string line = reader.ReadLine();
-            if (line == null)
-            {
-                break;
-            }
-            
             Match m = null;
             
-            m = reLayer.Match(line); 
-            if(m != null && m.Success)
+            m = reLayer.Match(line ?? ""); 
+            if(line == null || m.Success)
             {
                 if (layer != null && layer.Count > 0)
                 {
@@ -83,6 +79,10 @@ public class GCodeFile
                     if(layer.Count > 0 )
                         yield return layer;
                 }
+                if (line == null)
+                {
+                    break;
+                }
                 layer = new List<LayerPath>();
                 LayerPath path = new LayerPath();
                 // Each layer starts with a First path so moves before any TYPE marker have a path
@@ -95,8 +95,6 @@ public class GCodeFile
             if(m!=null && m.Success)
             {
                 LayerPath path = new LayerPath();
-                // A TYPE name missing from the table throws KeyNotFoundException and ends the
-                // enumeration.
                 path.Type = typeStrTable[m.Groups[1].Value];
                 layer.Add(path);
             }

@@ -218,6 +218,10 @@ public class SlicePanel : MonoBehaviour
         ApplyProfile(ConfigureData.Instance.CurrentMaterial.profile);
         ApplyProfile(ConfigureData.Instance.CurrentMachine.profile);
 
+        foreach (Transform child in customPrintContent)
+        {
+            Destroy(child.gameObject);
+        }
         foreach (var pair in profile.GetProfile())
         {
             // Negative group keys and items with DisplayName -1 get no widget.

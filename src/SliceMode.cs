@@ -1,0 +1,7 @@
+public enum SliceMode
+{
+    Fast,
+    Standard,
+    Optimal,
+    Custom
+}
