@@ -89,10 +89,30 @@ public class SliceProfile
         map["mesh_position_y"].Value = y - (double)map["machine_depth"].Value / 2;
     }
 
-    /// <summary>The engine's -s key=value arguments.</summary>
+    /// <summary>
+    /// The engine's -s key=value arguments. The engine works out no setting from others, so those
+    /// that follow from the profile's are given too, by the formulas of its settings file.
+    /// </summary>
     public string GetCommandStrings()
     {
-        return string.Join(" ", map.Values.Select(i => "-s " + i.Key + "=" +
-            (i.Value is Enum || i.Value is bool ? i.Value.ToString().ToLowerInvariant() : Convert.ToString(i.Value, CultureInfo.InvariantCulture))));
+        Func<string, double> get = key => Convert.ToDouble(map[key].Value);
+        double density = get("infill_sparse_density"), speed = get("speed_print");
+        double layers = Math.Ceiling(Math.Round(get("top_bottom_thickness") / get("layer_height"), 4));
+        var derived = new Dictionary<string, object>
+        {
+            // Grid infill of lines 0.4 mm wide.
+            ["infill_line_distance"] = density == 0 ? 0 : 0.4 * 100 / density * 2,
+            ["speed_infill"] = speed,
+            ["speed_wall_0"] = speed / 2,
+            ["speed_wall_x"] = speed,
+            ["speed_topbottom"] = speed / 2,
+            ["speed_layer_0"] = speed / 2,
+            ["top_layers"] = layers,
+            ["bottom_layers"] = layers,
+            ["material_print_temperature_layer_0"] = map["material_print_temperature"].Value,
+            ["material_bed_temperature_layer_0"] = map["material_bed_temperature"].Value
+        };
+        return string.Join(" ", map.ToDictionary(p => p.Key, p => p.Value.Value).Concat(derived).Select(p => "-s " + p.Key + "=" +
+            (p.Value is Enum || p.Value is bool ? p.Value.ToString().ToLowerInvariant() : Convert.ToString(p.Value, CultureInfo.InvariantCulture))));
     }
 }
