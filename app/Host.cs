@@ -131,15 +131,15 @@ public static class Host
 
     static string Path(GameObject g) => string.Join("/", Ancestors(g).Reverse().Select(a => a.name));
 
-    // Frames run until no coroutine is running, at the program's frame rate.
+    // Frames run until no coroutine is running, at the program's frame rate; two at least, so that
+    // what one frame shows is filled by the next.
     static void Frames()
     {
-        do
+        for (int i = 0; i < 2 || Coroutine.Running.Count > 0; i++)
         {
             GameObject.Frame();
             if (Application.targetFrameRate > 0) Thread.Sleep(1000 / Application.targetFrameRate);
         }
-        while (Coroutine.Running.Count > 0);
         foreach (var g in GameObject.All.Where(g => g.activeInHierarchy).ToList())
         {
             var text = g.GetComponent<Text>()?.text ?? g.GetComponent<InputField>()?.text;
