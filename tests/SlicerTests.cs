@@ -73,8 +73,8 @@ public class SlicerTests
     public void OpenedModelLiesCentredOnTheBed()
     {
         Run(Choose, Open, Cube, Open, "");
-        var b = Assert.Single(App.slicePanel.StlModels) == null ? default : Placed(0);
-        Assert.Equal((new Vector3(-10, -10, 0), new Vector3(10, 10, 20)), (b.min, b.max));
+        Assert.Single(App.slicePanel.StlModels);
+        Assert.Equal((new Vector3(-10, -10, 0), new Vector3(10, 10, 20)), (Placed(0).min, Placed(0).max));
     }
 
     [Fact]
@@ -82,7 +82,8 @@ public class SlicerTests
     {
         var text = Path.GetTempFileName();
         Run(Choose, $"drop {Box()} {text}");
-        Assert.Equal(new Vector3(10, 20, 30), Assert.Single(App.slicePanel.StlModels) == null ? default : Placed(0).size);
+        Assert.Single(App.slicePanel.StlModels);
+        Assert.Equal(new Vector3(10, 20, 30), Placed(0).size);
     }
 
     [Fact]
