@@ -287,7 +287,6 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) => N.Vector3.Cross(a, b);
         public static Vector3 Min(Vector3 a, Vector3 b) => N.Vector3.Min(a, b);
         public static Vector3 Max(Vector3 a, Vector3 b) => N.Vector3.Max(a, b);
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Quaternion
@@ -350,8 +349,8 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
-        public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; a = 1; }
+        public float r, g, b;
+        public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; }
     }
 
     public struct Ray { public Vector3 origin, direction; }
@@ -359,7 +358,7 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Transform transform;
-        public Vector3 point, normal;
+        public Vector3 normal;
         public float distance;
     }
 
@@ -420,7 +419,7 @@ namespace UnityEngine
                     var q = Vector3.Cross(s, ray.direction);
                     float d = Vector3.Dot(s, n) / det, u = Vector3.Dot(e2, q) / det, w = -Vector3.Dot(e1, q) / det;
                     if (d > 0 && u >= 0 && w >= 0 && u + w <= 1 && d < hit.distance)
-                        hit = new RaycastHit { transform = c.transform, distance = d, point = ray.origin + ray.direction * d, normal = n.normalized };
+                        hit = new RaycastHit { transform = c.transform, distance = d, normal = n.normalized };
                 }
             }
             return hit.transform != null;
