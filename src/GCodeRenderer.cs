@@ -20,31 +20,29 @@ public class GCodeRenderer : MonoBehaviour
         new Color(1, 0.5f, 0), new Color(0.5f, 0.5f, 0.5f), new Color(0, 0, 1)
     };
 
-    readonly List<IEnumerable<GCodeFile.LayerPath>> built = new List<IEnumerable<GCodeFile.LayerPath>>();
-    readonly List<GameObject> meshes = new List<GameObject>();
+    // Each layer shown, with the object that holds its mesh.
+    readonly List<(IEnumerable<GCodeFile.LayerPath> layer, GameObject obj)> meshes = new List<(IEnumerable<GCodeFile.LayerPath>, GameObject)>();
 
     void Update()
     {
         // Meshes are kept while the list starts with the same layers, and made for new ones.
         int same = 0;
-        while (same < built.Count && same < layers.Count && built[same] == layers[same])
+        while (same < meshes.Count && same < layers.Count && meshes[same].layer == layers[same])
         {
             same++;
         }
-        for (int i = built.Count - 1; i >= same; i--)
+        for (int i = meshes.Count - 1; i >= same; i--)
         {
-            Destroy(meshes[i]);
+            Destroy(meshes[i].obj);
             meshes.RemoveAt(i);
-            built.RemoveAt(i);
         }
         for (int i = same; i < layers.Count; i++)
         {
-            built.Add(layers[i]);
-            meshes.Add(Build(layers[i], i + 1));
+            meshes.Add((layers[i], Build(layers[i], i + 1)));
         }
         for (int i = 0; i < meshes.Count; i++)
         {
-            meshes[i].SetActive(i + 1 >= MinDisplayLayer && i + 1 <= MaxDisplayLayer);
+            meshes[i].obj.SetActive(i + 1 >= MinDisplayLayer && i + 1 <= MaxDisplayLayer);
         }
     }
 

@@ -27,8 +27,7 @@ public class StlModel : MonoBehaviour
         }
         restingTurn = t.localRotation;
         restingScale = t.localScale;
-        t.localPosition = new Vector3(t.localPosition.x, t.localPosition.y, 0);
-        t.localPosition = new Vector3(t.localPosition.x, t.localPosition.y, -StlUtil.GetBounds(ApplyTransform()).min.z);
+        t.localPosition = new Vector3(t.localPosition.x, t.localPosition.y, t.localPosition.z - StlUtil.GetBounds(ApplyTransform()).min.z);
     }
 
     /// <summary>The model's triangles as they lie on the bed.</summary>
