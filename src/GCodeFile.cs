@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using System;
 using System.Numerics;
 using System.Linq;
+using System.Globalization;
 
 public class GCodeFile
 {
@@ -105,7 +106,7 @@ public class GCodeFile
                 var g = m.Groups;
                 // A G0 without Z keeps the last height, so all later points stay on the current
                 // layer height.
-                if (float.TryParse(g[4].Value, out float height))
+                if (float.TryParse(g[4].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float height))
                 {
                     currentHeight = height;
                 }
@@ -114,7 +115,7 @@ public class GCodeFile
                 LayerPath path = new LayerPath();
                 path.Type = layer.Last().Type;
 
-                var p = new Vector3(float.Parse(g[1].Value), float.Parse(g[2].Value), currentHeight);
+                var p = new Vector3(float.Parse(g[1].Value, CultureInfo.InvariantCulture), float.Parse(g[2].Value, CultureInfo.InvariantCulture), currentHeight);
                 path.Points.Add(p);
                 layer.Add(path);
             }
@@ -123,7 +124,7 @@ public class GCodeFile
             {
                 if (m.Success)
                 {
-                    var p = new Vector3(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), currentHeight);
+                    var p = new Vector3(float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), currentHeight);
                     layer.Last().Points.Add(p);
                 }
 

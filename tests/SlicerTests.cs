@@ -185,6 +185,7 @@ public class SlicerTests
     [Fact]
     public void GCodeFileYieldsTheLastLayerJoinsSinglePointTravelsAndKnowsSupportInterfaces()
     {
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // G-code's decimal point is no culture's
         var gcode = ";LAYER:0\n;TYPE:SKIRT\nG0 X1.0 Y1.0 Z0.3\nG1 X2.0 Y1.0\nG0 X5.0 Y5.0\n;TYPE:SUPPORT-INTERFACE\nG1 X6.0 Y5.0\n;LAYER:1\n;TYPE:FILL\nG0 X1.0 Y1.0 Z0.6\nG1 X2.0 Y2.0\n";
         var layers = GCodeFile.Load(new StreamReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(gcode)))).Select(l => l.ToList()).ToList();
         Assert.Equal(2, layers.Count);
