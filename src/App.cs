@@ -47,6 +47,7 @@ public class App : MonoBehaviour
     }
 
     Coroutine loadGCode;
+    IEnumerator loadGCodeRoutine;
 
     void Start()
     {
@@ -219,6 +220,8 @@ public class App : MonoBehaviour
         if(loadGCode!=null)
         {
             StopCoroutine(loadGCode);
+            // A stopped coroutine is not disposed by the engine, so the loader's file is closed here.
+            ((IDisposable)loadGCodeRoutine).Dispose();
             loadGCode = null;
         }
         ShowPrintInfo(null);
@@ -398,7 +401,7 @@ public class App : MonoBehaviour
             // The x offset is negated to match the mirrored x axis of the scene.
             gcodeRenderer.modelOffset = new Vector3(-offset.x, offset.y, 0);
 
-            loadGCode = StartCoroutine(LoadGCode(gcodefile));
+            loadGCode = StartCoroutine(loadGCodeRoutine = LoadGCode(gcodefile));
         }
     }
 
