@@ -78,11 +78,11 @@ class ConfigureData
 
         // The factor comes from the largest axis; with a largest axis of 200 this gives 200/50 =
         // 4, so the result is 0.25.
-        double fMinValue = CurrentMachine.size.x / fDefaultValue;
-        fMinValue = Math.Max(CurrentMachine.size.y / fDefaultValue, fMinValue);
-        fMinValue = Math.Max(CurrentMachine.size.z / fDefaultValue, fMinValue);
+        double fMaxValue = CurrentMachine.size.x / fDefaultValue;
+        fMaxValue = Math.Max(CurrentMachine.size.y / fDefaultValue, fMaxValue);
+        fMaxValue = Math.Max(CurrentMachine.size.z / fDefaultValue, fMaxValue);
 
-        double fResut = 1 / fMinValue;
+        double fResut = 1 / fMaxValue;
 
         return fResut;
     }
@@ -116,7 +116,7 @@ class ConfigureData
         return null;
     }
 
-    List<Machine> m_mapMachineSize = new List<Machine>();    //机型所有尺寸数据
+    List<Machine> m_listMachine = new List<Machine>();    //机型所有尺寸数据
     
     Dictionary<string, MaterialTemperature> m_mapMaterialTemperature = new Dictionary<string, MaterialTemperature>(); //机型对应的温度
 
@@ -138,7 +138,7 @@ class ConfigureData
 
     private bool LoadBasicMap()
     {
-        m_mapMachineSize.Clear();
+        m_listMachine.Clear();
         m_mapMaterialTemperature.Clear();
 
         XDocument doc = XDocument.Parse(Resources.Load<TextAsset>("Configure/basic").text);
@@ -148,7 +148,7 @@ class ConfigureData
             // The size is parsed with the current culture; decimal commas would clash with the
             // comma separator.
             var size = machineNode.Element("Size").Value.Split(',').Select(i => float.Parse(i)).ToArray();
-            m_mapMachineSize.Add(new Machine {
+            m_listMachine.Add(new Machine {
                 name = machineNode.Attribute("Name").Value,
                 nameid = int.Parse(machineNode.Element("Name").Value),
                 icon = machineNode.Element("Icon").Value,
@@ -177,7 +177,7 @@ class ConfigureData
     
     public IEnumerable<Machine> GetMachines()
     {
-        return m_mapMachineSize;
+        return m_listMachine;
     }
     
     public Machine CurrentMachine { get; set; }

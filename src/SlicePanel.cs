@@ -169,13 +169,13 @@ public class SlicePanel : MonoBehaviour
             return 1;
         }
     }
-    int GetAderionIndex(string strAdhersion)
+    int GetAdhesionIndex(string strAdhesion)
     {
-        if (strAdhersion == "Brim")
+        if (strAdhesion == "Brim")
         {
             return 0;
         }
-        else if (strAdhersion == "Raft")
+        else if (strAdhesion == "Raft")
         {
             return 1;
         }
@@ -201,7 +201,7 @@ public class SlicePanel : MonoBehaviour
     /// <summary>
     /// 更新切片进度
     /// </summary>
-    void UpdateProgressValue(int str, int cur, int total)
+    void UpdateProgressValue(int stage, int cur, int total)
     {
         Debug.Log(Time.frameCount+"    "+cur+"/"+total);
         // total must be positive, or f becomes NaN or Infinity. For example, 37/200 gives 0.185,
@@ -292,19 +292,19 @@ public class SlicePanel : MonoBehaviour
             string value = item.Value.Trim();
 
             // Every key in the material or machine map must already exist in the profile map.
-            IPropertyItem itemList = profile.GetProfileMap()[key];
-            if (itemList.Type.IsEnum)
+            IPropertyItem property = profile.GetProfileMap()[key];
+            if (property.Type.IsEnum)
             {
                 // Enum.Parse matches the trimmed text against the enum names and is
                 // case-sensitive. An unknown name throws.
-                itemList.Value = Enum.Parse(itemList.Type, value);
+                property.Value = Enum.Parse(property.Type, value);
             }
             else
             {
                 // Convert.ChangeType parses numbers with the current culture.
-                itemList.Value = Convert.ChangeType(value, itemList.Type);
+                property.Value = Convert.ChangeType(value, property.Type);
             }
-            Debug.Log("PROP: " + key + "=" + value + ", " + itemList.Value + " (" + itemList.Type.Name + ")");
+            Debug.Log("PROP: " + key + "=" + value + ", " + property.Value + " (" + property.Type.Name + ")");
         }
     }
     #endregion
