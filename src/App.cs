@@ -256,7 +256,7 @@ public class App : MonoBehaviour
 
     IEnumerator WebLoadFile(string url, Action<byte[]> callback)
     {
-        UnityEngine.Networking.UnityWebRequest www = UnityEngine.Networking.UnityWebRequest.Get(url);
+        UnityWebRequest www = UnityWebRequest.Get(url);
         yield return www.SendWebRequest();
         // The callback receives the downloaded bytes whatever the request result was, so a failed
         // request still invokes it.

@@ -82,9 +82,7 @@ class ConfigureData
         fMaxValue = Math.Max(CurrentMachine.size.y / fDefaultValue, fMaxValue);
         fMaxValue = Math.Max(CurrentMachine.size.z / fDefaultValue, fMaxValue);
 
-        double fResut = 1 / fMaxValue;
-
-        return fResut;
+        return 1 / fMaxValue;
     }
 
     public void SaveMaterial()

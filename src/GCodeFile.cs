@@ -51,9 +51,7 @@ public class GCodeFile
         while (true)
         {
             string line = reader.ReadLine();
-            Match m = null;
-            
-            m = reLayer.Match(line ?? ""); 
+            Match m = reLayer.Match(line ?? ""); 
             if(line == null || m.Success)
             {
                 if (layer != null && layer.Count > 0)

@@ -206,7 +206,7 @@ public class SlicePanel : MonoBehaviour
         Debug.Log(Time.frameCount+"    "+cur+"/"+total);
         // total must be positive, or f becomes NaN or Infinity. For example, 37/200 gives 0.185,
         // which shows as 18% because the cast truncates.
-        float f = (float)cur / (float)total;
+        float f = (float)cur / total;
         sliderProgress.value = f;
         txtProgress.Text = ((int)(f * 100)).ToString() + "%";
     }
@@ -350,8 +350,7 @@ public class SlicePanel : MonoBehaviour
             return;
 
         DriveInfo sdCard = null;
-        var drives = DriveInfo.GetDrives();
-        foreach (DriveInfo drive in drives)
+        foreach (DriveInfo drive in DriveInfo.GetDrives())
         {
             // Only the first FAT ("msdos") volume mounted under /Volumes/ is used.
             if (drive.DriveFormat == "msdos" && drive.Name.StartsWith("/Volumes/"))
